@@ -1,0 +1,91 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using RVA;
+using RVA.Host;
+using UnityEngine;
+
+namespace RVA.Tests
+{
+    /// <summary>
+    /// A fresh game for each test: the plug-in's static state as a new game process has it, and a
+    /// new game folder with the mod installed, ready for the player's files before the world loads.
+    /// </summary>
+    public static class Game
+    {
+        static Dictionary<FieldInfo, object> initial;
+
+        public static string NewFolder() { return World.Install(); }
+
+        public static string ModPath(string dir, string relative)
+        {
+            return Path.Combine(dir, "GameData", "RealisticVolumetricAurorae", relative);
+        }
+
+        /// <summary>Writes a file under the game folder, creating its folder.</summary>
+        public static void Write(string dir, string relative, string text)
+        {
+            string path = Path.Combine(dir, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        public static World Start(string dir = null)
+        {
+            ResetPlugin();
+            return new World(dir ?? NewFolder());
+        }
+
+        /// <summary>A world whose main menu has loaded the settings and the shaders.</summary>
+        public static World AfterMenu(string dir = null, int frames = 10)
+        {
+            World w = Start(dir);
+            w.Menu(frames);
+            return w;
+        }
+
+        public static string Log() { return string.Join("\n", UnityEngine.Debug.Lines); }
+
+        public static T Get<T>(object target, string field)
+        {
+            Type t = target as Type ?? target.GetType();
+            for (; t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                if (f != null) return (T)f.GetValue(target is Type ? null : target);
+            }
+            throw new MissingFieldException(field);
+        }
+
+        public static T Find<T>() where T : UnityEngine.Object
+        {
+            T[] all = UnityEngine.Object.FindObjectsOfType<T>();
+            return all.Length > 0 ? all[0] : null;
+        }
+
+        static void ResetPlugin()
+        {
+            var fields = new List<FieldInfo>();
+            foreach (Type t in typeof(RVABootstrap).Assembly.GetTypes())
+            {
+                if (t.ContainsGenericParameters) continue;
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsLiteral) fields.Add(f);
+            }
+            if (initial == null)
+            {
+                initial = new Dictionary<FieldInfo, object>();
+                foreach (FieldInfo f in fields) if (!f.IsInitOnly) initial[f] = f.GetValue(null);
+            }
+            foreach (FieldInfo f in fields)
+            {
+                object v = f.GetValue(null);
+                if (v != null && !(v is Array) && (v is IDictionary || v is IList || f.FieldType.Name.StartsWith("HashSet")))
+                    v.GetType().GetMethod("Clear").Invoke(v, null);
+                else if (!f.IsInitOnly) f.SetValue(null, initial[f]);
+            }
+        }
+    }
+}
