@@ -18,7 +18,7 @@ namespace UnityEngine
         public override string ToString() => "(" + MathFormat.F(x, "F2") + ", " + MathFormat.F(y, "F2") + ")";
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         internal const float kEpsilon = 1e-5f; // Unity's normalisation threshold
         public float x, y, z;
@@ -43,18 +43,12 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        }
-
         // Direction rotated by angle, magnitude interpolated linearly.
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
         {
             t = Mathf.Clamp01(t);
             double ma = a.magnitude, mb = b.magnitude;
-            if (ma < kEpsilon || mb < kEpsilon) return Lerp(a, b, t);
+            if (ma < kEpsilon || mb < kEpsilon) return a + (b - a) * t;
             double ax = a.x / ma, ay = a.y / ma, az = a.z / ma;
             double bx = b.x / mb, by = b.y / mb, bz = b.z / mb;
             double dot = Math.Max(-1.0, Math.Min(1.0, ax * bx + ay * by + az * bz));
@@ -64,7 +58,7 @@ namespace UnityEngine
             double kl = Math.Sqrt(kx * kx + ky * ky + kz * kz);
             if (kl < 1e-9)
             {
-                if (dot > 0) return Lerp(a, b, t);
+                if (dot > 0) return a + (b - a) * t;
                 if (Math.Abs(ax) < 0.9) { kx = 0; ky = az; kz = -ay; } else { kx = -az; ky = 0; kz = ax; }
                 kl = Math.Sqrt(kx * kx + ky * ky + kz * kz);
             }
@@ -83,16 +77,7 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-
-        // Approximate equality, as Unity.
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        // Equals is exact, as Unity.
-        public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
-        public override bool Equals(object obj) => obj is Vector3 v && Equals(v);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
 
         public override string ToString() =>
             "(" + MathFormat.F(x, "F2") + ", " + MathFormat.F(y, "F2") + ", " + MathFormat.F(z, "F2") + ")";
@@ -104,7 +89,6 @@ namespace UnityEngine
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
         public override string ToString() =>
             "(" + MathFormat.F(x, "F2") + ", " + MathFormat.F(y, "F2") + ", " + MathFormat.F(z, "F2") + ", " + MathFormat.F(w, "F2") + ")";
     }
@@ -219,10 +203,9 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
-        public float this[int row, int column]
+        float this[int row, int column]
         {
             get => Get(row + column * 4);
             set => Set(row + column * 4, value);
@@ -252,26 +235,8 @@ namespace UnityEngine
             }
         }
 
-        private static void CheckIndex(int i, string what)
-        {
-            if (i < 0 || i > 3) throw new IndexOutOfRangeException("Invalid " + what + " index!");
-        }
-
-        public Vector4 GetColumn(int index)
-        {
-            CheckIndex(index, "column");
-            return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        }
-
-        public Vector4 GetRow(int index)
-        {
-            CheckIndex(index, "row");
-            return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        }
-
         public void SetColumn(int index, Vector4 column)
         {
-            CheckIndex(index, "column");
             this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
         }
 
@@ -340,24 +305,10 @@ namespace UnityEngine
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
             m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
-            return new Vector3(x * w, y * w, z * w);
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         // General inverse via cofactors (in double); zero matrix when singular.
         public Matrix4x4 inverse
@@ -376,7 +327,7 @@ namespace UnityEngine
                         inv[c + 4 * r] = cof;
                         if (r == 0) det += a[4 * c] * cof;
                     }
-                if (det == 0 || double.IsNaN(det) || double.IsInfinity(det)) return zero;
+                if (det == 0 || double.IsNaN(det) || double.IsInfinity(det)) return new Matrix4x4();
                 var m = new Matrix4x4();
                 for (int i = 0; i < 16; i++) m.Set(i, (float)(inv[i] / det));
                 return m;
@@ -407,7 +358,6 @@ namespace UnityEngine
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
@@ -433,18 +383,15 @@ namespace UnityEngine
 
     public struct Bounds
     {
-        private Vector3 _center, _extents;
-        public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
-        public Vector3 center { get => _center; set => _center = value; }
-        public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
+        private Vector3 _extents;
+        public Bounds(Vector3 center, Vector3 size) { _extents = size * 0.5f; }
         public Vector3 extents => _extents;
     }
 
     public struct Ray
     {
-        private Vector3 _origin, _direction;
-        public Ray(Vector3 origin, Vector3 direction) { _origin = origin; _direction = direction.normalized; }
-        public Vector3 origin => _origin;
+        private Vector3 _direction;
+        public Ray(Vector3 origin, Vector3 direction) { _direction = direction.normalized; }
         public Vector3 direction => _direction;
     }
 
@@ -453,12 +400,9 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI * 2f / 360f;
         public const float Rad2Deg = 1f / Deg2Rad;
-        public const float Infinity = float.PositiveInfinity;
-        public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
         public static float Asin(float f) => (float)Math.Asin(f);
-        public static float Acos(float f) => (float)Math.Acos(f);
         public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -471,8 +415,6 @@ namespace UnityEngine
 
         public static float Floor(float f) => (float)Math.Floor(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Round(float f) => (float)Math.Round(f); // banker's rounding
         public static int RoundToInt(float f) => (int)Math.Round(f);
 
@@ -481,7 +423,6 @@ namespace UnityEngine
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
@@ -493,7 +434,6 @@ namespace UnityEngine
             return m;
         }
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
 
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
 
@@ -503,8 +443,5 @@ namespace UnityEngine
             t = -2f * t * t * t + 3f * t * t;
             return to * t + from * (1f - t);
         }
-
-        public static bool Approximately(float a, float b) =>
-            Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
     }
 }
