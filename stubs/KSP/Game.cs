@@ -10,7 +10,7 @@ using UnityEngine;
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly = -2, EveryScene = -1, MainMenu = 2, Settings = 3, SpaceCentre = 5, Credits = 6, EditorAny = 7, Flight = 8, TrackingStation = 9 }
+    public enum Startup { MainMenu, Flight, TrackingStation }
 
     public readonly Startup startup;
     public readonly bool once;

@@ -194,14 +194,12 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float unscaledDeltaTime { get { return 1f / 60f; } }
         public static float deltaTime { get { return unscaledDeltaTime * timeScale; } }
-        public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
 
         internal static void Advance()
         {
             frameCount++;
-            time += deltaTime;
             unscaledTime += unscaledDeltaTime;
         }
     }

@@ -158,7 +158,6 @@ namespace UnityEngine
         internal bool keepOnLoad;
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -267,12 +266,11 @@ namespace UnityEngine
                 return parentT == null ? local : parentT.localToWorldMatrix * local;
             }
         }
-        public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 
         public Vector3 position
         {
             get { return parentT == null ? localPosition : parentT.localToWorldMatrix.MultiplyPoint3x4(localPosition); }
-            set { localPosition = parentT == null ? value : parentT.worldToLocalMatrix.MultiplyPoint3x4(value); }
+            set { localPosition = parentT == null ? value : parentT.localToWorldMatrix.inverse.MultiplyPoint3x4(value); }
         }
         public Quaternion rotation
         {

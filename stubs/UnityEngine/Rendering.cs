@@ -179,23 +179,20 @@ namespace UnityEngine
         {
             w = width;
             h = height;
-            this.depth = depth;
             this.format = format;
         }
 
         public static RenderTexture active { get; set; }
-        public int depth { get; private set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
-        public bool IsCreated { get; private set; }
 
         public override GraphicsFormat graphicsFormat
         {
             get { return format == RenderTextureFormat.RFloat ? GraphicsFormat.R32_SFloat : format == RenderTextureFormat.RGFloat ? GraphicsFormat.R32G32_SFloat : GraphicsFormat.R16G16B16A16_SFloat; }
         }
 
-        public bool Create() { IsCreated = w > 0 && h > 0; return IsCreated; }
-        public void Release() { IsCreated = false; texels = null; }
+        public bool Create() { return w > 0 && h > 0; }
+        public void Release() { texels = null; }
 
         internal Color Texel(int x, int y)
         {
@@ -517,7 +514,6 @@ namespace UnityEngine.Rendering
     {
         public readonly List<string> Commands = new List<string>();
         public string name { get; set; } = "";
-        public bool Released { get; private set; }
 
         // 16 bytes of header a command, plus its text as the payload.
         public int sizeInBytes
@@ -528,7 +524,7 @@ namespace UnityEngine.Rendering
         void Add(string command) { Commands.Add(command); }
 
         public void Clear() { Commands.Clear(); }
-        public void Release() { Commands.Clear(); Released = true; }
+        public void Release() { Commands.Clear(); }
 
         public void SetRenderTarget(RenderTargetIdentifier rt) { Add("SetRenderTarget " + rt); }
         public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth)
