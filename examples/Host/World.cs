@@ -250,16 +250,21 @@ namespace RVA.Host
 
         // --- The cloud add-on ---------------------------------------------------------------
 
+        bool cloudsMade;
+
         /// <summary>
         /// What the cloud add-on creates from its configs: a CloudsPQS with a flat layer for each
         /// OBJECT with a layer2D node, and the volumetrics renderer on the flight camera when an
-        /// OBJECT has a volumetric layer. Kept in its own method so the add-on's assembly loads
-        /// only when its configs are there.
+        /// OBJECT has a volumetric layer. The layers are made once and kept under their body
+        /// (they outlive scene changes as the bodies do); each new flight camera gets its own
+        /// volumetrics renderer. Kept in its own method so the add-on's assembly loads only when
+        /// its configs are there.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         void AddClouds()
         {
-            bool volumetrics = false;
+            bool volumetrics = false, made = cloudsMade;
+            cloudsMade = true;
             foreach (ConfigNode eve in GameDatabase.Instance.GetConfigNodes("EVE_CLOUDS"))
                 foreach (ConfigNode obj in eve.nodes)
                 {
@@ -268,7 +273,7 @@ namespace RVA.Host
                     if (body == null) continue;
                     foreach (ConfigNode layer in obj.nodes)
                         if (layer.name.StartsWith("layerRaymarchedVolume")) volumetrics = true;
-                    if (obj.GetNode("layer2D") == null) continue;
+                    if (made || obj.GetNode("layer2D") == null) continue;
 
                     string name = obj.GetValue("name") ?? "clouds";
                     double.TryParse(obj.GetValue("altitude"), System.Globalization.NumberStyles.Float,
@@ -276,8 +281,9 @@ namespace RVA.Host
                     var mesh = new GameObject("EVE " + name + " mesh");
                     mesh.AddComponent<MeshFilter>().sharedMesh = Mesh.Sphere((float)(body.Radius + altitude), 16, 24);
                     mesh.AddComponent<MeshRenderer>();
-                    mesh.transform.SetParent(body.transform, false);
                     var host = new GameObject(name).AddComponent<Atmosphere.CloudsPQS>();
+                    host.transform.SetParent(body.transform, false);
+                    mesh.transform.SetParent(host.transform, false);
                     host.body = body.bodyName;
                     host.layer2D = new Atmosphere.Clouds2D
                     {
