@@ -133,8 +133,19 @@ namespace RVA.Host
 
         // --- Scenes -------------------------------------------------------------------------
 
+        bool menuSeen;
+
+        /// <summary>The game always starts at the main menu: a first scene elsewhere passes it for 10 frames first.</summary>
+        void StartAtMenu()
+        {
+            if (menuSeen) return;
+            Console.WriteLine("host: the game starts at the main menu (10 frames)");
+            Menu(10);
+        }
+
         public void Menu(int frames)
         {
+            menuSeen = true;
             AddonLoader.LoadScene(KSPAddon.Startup.MainMenu);
             var planet = new GameObject("Kerbin") { layer = MenuLayer };
             planet.AddComponent<MeshFilter>().sharedMesh = Mesh.Sphere(1f, 32, 48);
@@ -157,6 +168,7 @@ namespace RVA.Host
 
         public void Flight(int frames)
         {
+            StartAtMenu();
             AddonLoader.LoadScene(KSPAddon.Startup.Flight);
             HighLogic.CurrentGame = new Game { Seed = 1234567 };
             new GameObject("Planetarium").AddComponent<Planetarium>().Sun = Sun;
@@ -181,6 +193,7 @@ namespace RVA.Host
 
         public void Tracking(int frames)
         {
+            StartAtMenu();
             AddonLoader.LoadScene(KSPAddon.Startup.TrackingStation);
             FlightGlobals.ActiveVessel = null;
             Vessel = null;
