@@ -27,6 +27,7 @@ namespace RVA.Host
         readonly Dictionary<CelestialBody, Vector3d> universe = new Dictionary<CelestialBody, Vector3d>();
         Vector3d origin;
         Vector3d vesselAt;
+        bool menuShown;
 
         public World(string gameDir = null)
         {
@@ -135,6 +136,7 @@ namespace RVA.Host
 
         public void Menu(int frames)
         {
+            menuShown = true;
             AddonLoader.LoadScene(KSPAddon.Startup.MainMenu);
             var planet = new GameObject("Kerbin") { layer = MenuLayer };
             planet.AddComponent<MeshFilter>().sharedMesh = Mesh.Sphere(1f, 32, 48);
@@ -155,8 +157,12 @@ namespace RVA.Host
             Engine.Frames(frames);
         }
 
+        /// <summary>The game reaches other scenes through its main menu: shown first (10 frames) when it has not been yet.</summary>
+        void ThroughMenu() { if (!menuShown) Menu(10); }
+
         public void Flight(int frames)
         {
+            ThroughMenu();
             AddonLoader.LoadScene(KSPAddon.Startup.Flight);
             HighLogic.CurrentGame = new Game { Seed = 1234567 };
             new GameObject("Planetarium").AddComponent<Planetarium>().Sun = Sun;
@@ -181,6 +187,7 @@ namespace RVA.Host
 
         public void Tracking(int frames)
         {
+            ThroughMenu();
             AddonLoader.LoadScene(KSPAddon.Startup.TrackingStation);
             FlightGlobals.ActiveVessel = null;
             Vessel = null;
@@ -195,7 +202,15 @@ namespace RVA.Host
             Engine.Frames(frames);
         }
 
-        public void Frames(int frames) { Engine.Frames(frames); }
+        /// <summary>Runs more frames; a queued click or slide that found no control is reported on standard output.</summary>
+        public void Frames(int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Engine.Frame();
+                foreach (string input in GUIRecording.Unmatched) Console.WriteLine("[host] no control took the input '" + input + "'");
+            }
+        }
 
         /// <summary>The map view on or off: the scaled-space camera looks at the main body, or follows the flight camera.</summary>
         public void Map(bool on)

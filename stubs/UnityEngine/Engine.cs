@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's player loop, time, input, screen and log, written for this
 // project's host example and tests. Engine.Frame() runs one frame: Start, Update, coroutines,
-// LateUpdate, the cameras' pre-cull and pre-render callbacks, OnGUI, then the deferred destroys.
+// LateUpdate, the cameras' pre-cull and pre-render callbacks, OnGUI (an input pass when inputs are
+// queued, then the repaint), then the deferred destroys.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -41,7 +42,12 @@ namespace UnityEngine
                 Invoke(Camera.onPreCull, cam);
                 Invoke(Camera.onPreRender, cam);
             }
-            GUIRecording.BeginFrame();
+            // With inputs queued, OnGUI runs for the input event, then for the repaint, which is recorded.
+            if (GUIRecording.BeginFrame())
+            {
+                foreach (MonoBehaviour b in Running()) if (b.started && b.Running) Send(b, "OnGUI");
+                GUIRecording.BeginRepaint();
+            }
             foreach (MonoBehaviour b in Running()) if (b.started && b.Running) Send(b, "OnGUI");
             FlushDestroys();
         }
@@ -269,7 +275,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
 
-        /// <summary>Holds these keys during the next frame (they go down in that frame).</summary>
+        /// <summary>Holds these keys during the next frame (those not held in the frame before go down in it).</summary>
         public static void HoldNextFrame(params KeyCode[] keys) { next.UnionWith(keys); }
 
         internal static void BeginFrame()

@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (IMGUI: GUI, GUILayout, GUIStyle, GUISkin, ...). It draws
-// nothing: every control drawn during an OnGUI pass is recorded as a line of text (GUIRecording), and
-// inputs queued for the next pass click a button or toggle, or move a slider, found by its text.
+// nothing: every control drawn during the frame's repaint pass is recorded as a line of text
+// (GUIRecording), and inputs queued for the next frame click a button or toggle, or move a slider,
+// found by its text, in an input pass that runs before the repaint, as the engine's input events do.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,25 +14,38 @@ namespace UnityEngine {
 			get { return current ?? (current = new GUISkin()); }
 			set { current = value; }
 		}
-		// Windows are not moved here: the rect given to GUILayout.Window comes back unchanged.
+		// Nothing drags windows here: the mouse only hovers.
 		public static void DragWindow() { }
 		public delegate void WindowFunction(int id);
 	}
 
-	// Layout options only size controls, which are not laid out here.
+	// A fixed width or height for a control, a scroll view or a window.
 	public sealed class GUILayoutOption {
-		internal GUILayoutOption() { }
+		internal readonly bool IsWidth;
+		internal readonly float Value;
+		internal GUILayoutOption(bool isWidth, float value) { IsWidth = isWidth; Value = value; }
+
+		// The last option of the kind, or null.
+		internal static float? Find(GUILayoutOption[] options, bool width) {
+			float? found = null;
+			if (options != null) foreach (GUILayoutOption o in options) if (o != null && o.IsWidth == width) found = o.Value;
+			return found;
+		}
 	}
 
 	public static class GUILayout {
-		public static GUILayoutOption Width(float width) { return new GUILayoutOption(); }
-		public static GUILayoutOption Height(float height) { return new GUILayoutOption(); }
+		public static GUILayoutOption Width(float width) { return new GUILayoutOption(true, width); }
+		public static GUILayoutOption Height(float height) { return new GUILayoutOption(false, height); }
 
 		public static void BeginHorizontal(params GUILayoutOption[] options) { GUIRecording.BeginGroup(); }
 		public static void EndHorizontal() { GUIRecording.EndGroup(); }
-		// Nothing scrolls: the position comes back as given.
-		public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
-		public static void EndScrollView() { }
+		// Nothing scrolls: the position comes back as given, and every row inside is recorded. A
+		// Height option fixes the view's height in the window's layout.
+		public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) {
+			GUIRecording.BeginScroll(GUILayoutOption.Find(options, false));
+			return scrollPosition;
+		}
+		public static void EndScrollView() { GUIRecording.EndScroll(); }
 		public static void FlexibleSpace() { }
 		public static void Space(float pixels) { }
 
@@ -45,12 +59,18 @@ namespace UnityEngine {
 			return GUIRecording.Slider(value, leftValue, rightValue);
 		}
 
-		// Records the title, runs the window function at once and returns the rect unchanged. Groups the
-		// function left open are closed (and reported) when it returns.
+		// Records the title and runs the window function at once. Groups the function left open are
+		// closed (and reported) when it returns. The rect comes back at its place, resized as the
+		// engine's layout fits the window: a Width or Height option fixes that side; a height too small
+		// for the content grows to it (a 20 px title bar, GUIRecording.RowHeight per row drawn outside
+		// fixed-height scroll views, and those views' heights).
 		public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) {
 			int depth = GUIRecording.Window(text);
-			try { func(id); } finally { GUIRecording.CloseGroups(depth); }
-			return screenRect;
+			float content;
+			try { func(id); } finally { content = GUIRecording.CloseGroups(depth); }
+			float width = GUILayoutOption.Find(options, true) ?? screenRect.width;
+			float height = GUILayoutOption.Find(options, false) ?? Math.Max(screenRect.height, GUIRecording.TitleHeight + content);
+			return new Rect(screenRect.x, screenRect.y, width, height);
 		}
 	}
 
@@ -120,7 +140,11 @@ namespace UnityEngine {
 	}
 
 	/// <summary>
-	/// The record of what IMGUI drew, and the inputs for it. One line per control, in drawing order:
+	/// The record of what IMGUI drew in the frame's repaint pass, and the inputs for it. A frame with
+	/// inputs in effect calls OnGUI twice, as the engine does for an input event and the repaint after
+	/// it: the input pass, where the controls take the inputs and what they draw is not recorded, then
+	/// the repaint pass, recorded. So the record shows the state after the inputs (a window closed by
+	/// its button is gone). One line per control, in drawing order:
 	/// <c>window: T</c>, <c>label: T</c>, <c>button: T</c>, <c>toggle [x] T</c> / <c>toggle [ ] T</c>
 	/// (the state returned), <c>slider V (MIN..MAX)</c> (the value returned). The controls of one
 	/// BeginHorizontal/EndHorizontal group share a line, joined by " | ", e.g.
@@ -140,31 +164,58 @@ namespace UnityEngine {
 			public string LastLabel;
 		}
 
+		/// <summary>The height of one row of controls in a window's layout: a line of text and margins.</summary>
+		public const float RowHeight = 20f;
+		/// <summary>The height of a window's title bar.</summary>
+		public const float TitleHeight = 20f;
+
 		private static readonly List<string> lines = new List<string>();
 		private static readonly List<Input> queued = new List<Input>();
 		private static readonly List<Input> active = new List<Input>();
+		private static readonly List<Input> unmatched = new List<Input>();
 		private static readonly List<Level> levels = new List<Level> { new Level() };
+		// The open scroll views' fixed heights (null: sized by their rows), and the window's content height.
+		private static readonly List<float?> scrolls = new List<float?>();
+		private static float content;
 
-		/// <summary>The controls drawn since the last BeginFrame, one line each.</summary>
+		/// <summary>The controls drawn in the last repaint pass, one line each.</summary>
 		public static IReadOnlyList<string> Lines { get { return lines; } }
 
 		/// <summary>
-		/// The prefixes of the inputs put into effect by the last BeginFrame that no control has taken;
-		/// read after the frame's OnGUI calls, these found no control.
+		/// The prefixes of the inputs of the last frame's input pass that no control took (read after
+		/// the frame; empty when the frame had no inputs).
 		/// </summary>
-		public static IReadOnlyList<string> Unmatched { get { return active.ConvertAll(i => i.Prefix); } }
+		public static IReadOnlyList<string> Unmatched { get { return unmatched.ConvertAll(i => i.Prefix); } }
 
 		/// <summary>
-		/// Called by the frame loop before the frame's OnGUI calls: clears the lines and puts the queued
-		/// inputs into effect for this frame (inputs of the last frame that found no control are dropped).
+		/// Called by the frame loop before the frame's OnGUI calls: puts the queued inputs into effect
+		/// for this frame and starts a pass. True when there are inputs: the loop then runs the input
+		/// pass, calls BeginRepaint and runs the repaint pass; otherwise the one pass is the repaint.
 		/// </summary>
-		public static void BeginFrame() {
-			lines.Clear();
-			levels.Clear();
-			levels.Add(new Level());
+		public static bool BeginFrame() {
 			active.Clear();
 			active.AddRange(queued);
 			queued.Clear();
+			unmatched.Clear();
+			StartPass();
+			return active.Count > 0;
+		}
+
+		/// <summary>
+		/// Called by the frame loop between the input pass and the repaint pass: the inputs no control
+		/// took become Unmatched, and the recording starts again.
+		/// </summary>
+		public static void BeginRepaint() {
+			unmatched.AddRange(active);
+			active.Clear();
+			StartPass();
+		}
+
+		private static void StartPass() {
+			lines.Clear();
+			levels.Clear();
+			levels.Add(new Level());
+			scrolls.Clear();
 		}
 
 		/// <summary>
@@ -190,7 +241,13 @@ namespace UnityEngine {
 		private static Level Top { get { return levels[levels.Count - 1]; } }
 
 		private static void Add(string item) {
-			if (levels.Count == 1) lines.Add(item); else Top.Items.Add(item);
+			if (levels.Count == 1) Row(item); else Top.Items.Add(item);
+		}
+
+		// A row of the screen; it takes a row's height in the window unless a fixed-height view holds it.
+		private static void Row(string line) {
+			lines.Add(line);
+			if (!scrolls.Exists(h => h.HasValue)) content += RowHeight;
 		}
 
 		private static string Show(string text) {
@@ -225,16 +282,36 @@ namespace UnityEngine {
 			if (group.Items.Count > 0) Add(string.Join(" | ", group.Items));
 		}
 
+		internal static void BeginScroll(float? height) { scrolls.Add(height); }
+
+		internal static void EndScroll() {
+			if (scrolls.Count == 0) {
+				lines.Add("error: EndScrollView without BeginScrollView");
+				return;
+			}
+			float? height = scrolls[scrolls.Count - 1];
+			scrolls.RemoveAt(scrolls.Count - 1);
+			if (height.HasValue && !scrolls.Exists(h => h.HasValue)) content += height.Value;
+		}
+
+		// Starts a window's record; returns the group depth to close to.
 		internal static int Window(string title) {
-			Add("window: " + Show(title));
+			lines.Add("window: " + Show(title));
+			content = 0f;
 			return levels.Count;
 		}
 
-		internal static void CloseGroups(int depth) {
+		// Closes what the window function left open; returns the height of the window's content.
+		internal static float CloseGroups(int depth) {
 			while (levels.Count > depth) {
 				EndGroup();
 				lines.Add("error: BeginHorizontal without EndHorizontal");
 			}
+			if (scrolls.Count > 0) {
+				scrolls.Clear();
+				lines.Add("error: BeginScrollView without EndScrollView");
+			}
+			return content;
 		}
 
 		internal static void Label(string text) {

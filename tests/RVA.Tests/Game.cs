@@ -77,15 +77,41 @@ namespace RVA.Tests
             if (initial == null)
             {
                 initial = new Dictionary<FieldInfo, object>();
-                foreach (FieldInfo f in fields) if (!f.IsInitOnly) initial[f] = f.GetValue(null);
+                foreach (FieldInfo f in fields)
+                {
+                    object v = f.GetValue(null);
+                    // A collection's first contents (a table built by a static initializer) are kept.
+                    if (IsCollection(f, v)) items[f] = Items(v);
+                    if (!f.IsInitOnly) initial[f] = v;
+                }
             }
             foreach (FieldInfo f in fields)
             {
+                // A field gets its first value back (null for a cache built later); a collection its first contents.
+                if (!f.IsInitOnly) f.SetValue(null, initial[f]);
                 object v = f.GetValue(null);
-                if (v != null && !(v is Array) && (v is IDictionary || v is IList || f.FieldType.Name.StartsWith("HashSet")))
-                    v.GetType().GetMethod("Clear").Invoke(v, null);
-                else if (!f.IsInitOnly) f.SetValue(null, initial[f]);
+                if (!IsCollection(f, v)) continue;
+                v.GetType().GetMethod("Clear").Invoke(v, null);
+                if (items.TryGetValue(f, out object[] first))
+                    foreach (object item in first)
+                        if (v is IDictionary d) d[((DictionaryEntry)item).Key] = ((DictionaryEntry)item).Value;
+                        else v.GetType().GetMethod("Add").Invoke(v, new[] { item });
             }
+        }
+
+        static readonly Dictionary<FieldInfo, object[]> items = new Dictionary<FieldInfo, object[]>();
+
+        static object[] Items(object collection)
+        {
+            var list = new List<object>();
+            if (collection is IDictionary d) { foreach (DictionaryEntry e in d) list.Add(e); }
+            else foreach (object item in (IEnumerable)collection) list.Add(item);
+            return list.ToArray();
+        }
+
+        static bool IsCollection(FieldInfo f, object v)
+        {
+            return v != null && !(v is Array) && (v is IDictionary || v is IList || f.FieldType.Name.StartsWith("HashSet"));
         }
     }
 }
