@@ -208,7 +208,15 @@ namespace RVA.Host
             Engine.Frames(frames);
         }
 
-        public void Frames(int frames) { Engine.Frames(frames); }
+        /// <summary>Runs more frames; a queued click or slide that found no control is reported on standard output.</summary>
+        public void Frames(int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Engine.Frame();
+                foreach (string input in GUIRecording.Unmatched) Console.WriteLine("[host] no control took the input '" + input + "'");
+            }
+        }
 
         /// <summary>The map view on or off: the scaled-space camera looks at the main body, or follows the flight camera.</summary>
         public void Map(bool on)
