@@ -209,9 +209,14 @@ namespace RVA
 
                     // The top-level node is applied to every body first, then to the default body,
                     // then each BODY node to its own body. The BODY nodes come last.
+                    bool counted = false;
                     foreach (Entry entry in entries.Values)
                     {
-                        applied += entry.current.ApplyNode(settings, true, false, false, out bad, out dev);
+                        int set = entry.current.ApplyNode(settings, true, false, false, out bad, out dev);
+                        // The shared values are counted once, not once per body.
+                        if (counted) continue;
+                        counted = true;
+                        applied += set;
                         unparsable += bad;
                         devOnly += dev;
                     }

@@ -82,7 +82,9 @@ namespace RVA.Tests
             foreach (FieldInfo f in fields)
             {
                 object v = f.GetValue(null);
-                if (v != null && !(v is Array) && (v is IDictionary || v is IList || f.FieldType.Name.StartsWith("HashSet")))
+                // A cache built on first use starts null again, not as an empty set.
+                if (!f.IsInitOnly && initial[f] == null) f.SetValue(null, null);
+                else if (v != null && !(v is Array) && (v is IDictionary || v is IList || f.FieldType.Name.StartsWith("HashSet")))
                     v.GetType().GetMethod("Clear").Invoke(v, null);
                 else if (!f.IsInitOnly) f.SetValue(null, initial[f]);
             }
