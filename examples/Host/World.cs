@@ -50,13 +50,17 @@ namespace RVA.Host
 
         /// <summary>
         /// The game folder (a new temporary one when none is given), with the mod installed
-        /// unless it is there already; everything else in it is the player's and stays.
+        /// unless it is there already: the mod's folder holds a file outside PluginData (the
+        /// player's data, such as a settings file written by hand before the first run, which
+        /// stays). Everything else in the folder is the player's and stays.
         /// </summary>
         public static string Install(string gameDir = null)
         {
             string dir = Path.GetFullPath(gameDir ?? Path.Combine(Path.GetTempPath(), "rva-game-" + Guid.NewGuid().ToString("N").Substring(0, 8)));
             string mod = Path.Combine(dir, "GameData", "RealisticVolumetricAurorae");
-            if (!Directory.Exists(mod)) Copy(Path.Combine(AppContext.BaseDirectory, "GameData", "RealisticVolumetricAurorae"), mod);
+            bool installed = Directory.Exists(mod) && Array.Exists(Directory.GetFiles(mod, "*", SearchOption.AllDirectories),
+                f => !Path.GetRelativePath(mod, f).StartsWith("PluginData"));
+            if (!installed) Copy(Path.Combine(AppContext.BaseDirectory, "GameData", "RealisticVolumetricAurorae"), mod);
             return dir;
         }
 
