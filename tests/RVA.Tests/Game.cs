@@ -76,16 +76,38 @@ namespace RVA.Tests
             }
             if (initial == null)
             {
+                // The state a new process starts with: each field's value and each collection's
+                // items (a table built at type load stays full, one filled at run time empties).
                 initial = new Dictionary<FieldInfo, object>();
-                foreach (FieldInfo f in fields) if (!f.IsInitOnly) initial[f] = f.GetValue(null);
+                foreach (FieldInfo f in fields)
+                {
+                    object v = f.GetValue(null);
+                    if (!f.IsInitOnly) initial[f] = v;
+                    if (!IsCollection(v)) continue;
+                    var items = new ArrayList();
+                    if (v is IDictionary d) foreach (DictionaryEntry e in d) items.Add(e);
+                    else foreach (object o in (IEnumerable)v) items.Add(o);
+                    initialItems[f] = items.ToArray();
+                }
             }
             foreach (FieldInfo f in fields)
             {
+                if (!f.IsInitOnly) f.SetValue(null, initial[f]);
                 object v = f.GetValue(null);
-                if (v != null && !(v is Array) && (v is IDictionary || v is IList || f.FieldType.Name.StartsWith("HashSet")))
-                    v.GetType().GetMethod("Clear").Invoke(v, null);
-                else if (!f.IsInitOnly) f.SetValue(null, initial[f]);
+                if (!IsCollection(v)) continue;
+                v.GetType().GetMethod("Clear").Invoke(v, null);
+                if (!initialItems.TryGetValue(f, out object[] items)) continue;
+                foreach (object item in items)
+                    if (v is IDictionary d) d.Add(((DictionaryEntry)item).Key, ((DictionaryEntry)item).Value);
+                    else v.GetType().GetMethod("Add").Invoke(v, new[] { item });
             }
+        }
+
+        static readonly Dictionary<FieldInfo, object[]> initialItems = new Dictionary<FieldInfo, object[]>();
+
+        static bool IsCollection(object v)
+        {
+            return v != null && !(v is Array) && (v is IDictionary || v is IList || v.GetType().Name.StartsWith("HashSet"));
         }
     }
 }
