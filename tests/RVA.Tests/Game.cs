@@ -76,6 +76,8 @@ namespace RVA.Tests
             }
             if (initial == null)
             {
+                // The state a new process starts with: each field's value and each collection's
+                // items (a table built at type load stays full, one filled at run time empties).
                 initial = new Dictionary<FieldInfo, object>();
                 foreach (FieldInfo f in fields)
                 {
