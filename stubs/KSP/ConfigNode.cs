@@ -25,16 +25,12 @@ public class ConfigNode
     public class ConfigNodeList
     {
         internal readonly List<ConfigNode> list = new List<ConfigNode>();
-        public int Count => list.Count;
-        public ConfigNode this[int index] => list[index];
         public List<ConfigNode>.Enumerator GetEnumerator() => list.GetEnumerator();
     }
 
     public class ValueList
     {
         internal readonly List<Value> list = new List<Value>();
-        public int Count => list.Count;
-        public Value this[int index] => list[index];
         public List<Value>.Enumerator GetEnumerator() => list.GetEnumerator();
     }
 
