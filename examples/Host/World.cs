@@ -26,7 +26,6 @@ namespace RVA.Host
         // Positions in the solar system, the Sun at the centre; the world origin follows the vessel.
         readonly Dictionary<CelestialBody, Vector3d> universe = new Dictionary<CelestialBody, Vector3d>();
         Vector3d origin;
-        Vector3d vesselAt;
 
         public World(string gameDir = null)
         {
@@ -117,7 +116,7 @@ namespace RVA.Host
             double m = away.magnitude;
             var n = new Vector3d(0.5 * away.x / m, Math.Sin(Math.PI / 3), 0.5 * away.z / m);
             double r = body.Radius + VesselAltitude;
-            vesselAt = new Vector3d(universe[body].x + n.x * r, universe[body].y + n.y * r, universe[body].z + n.z * r);
+            var vesselAt = new Vector3d(universe[body].x + n.x * r, universe[body].y + n.y * r, universe[body].z + n.z * r);
             Recenter(vesselAt);
         }
 

@@ -103,7 +103,7 @@ namespace UnityEngine
         {
             if (destroyed) return;
             Engine.Disable(this);
-            Engine.Send(this, "OnDestroy");
+            if (!(this is Behaviour b) || b.awoken) Engine.Send(this, "OnDestroy");
             owner.components.Remove(this);
             base.DestroyNow();
         }
@@ -119,8 +119,8 @@ namespace UnityEngine
             {
                 if (isEnabled == value) return;
                 isEnabled = value;
-                if (!owner.activeInHierarchy || !awoken) return;
-                if (value) Engine.Send(this, "OnEnable"); else Engine.Send(this, "OnDisable");
+                if (!awoken) return;
+                if (value) Engine.Enable(this); else Engine.Disable(this);
             }
         }
         internal bool awoken, started, enableSent;
