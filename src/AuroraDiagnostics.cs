@@ -64,7 +64,8 @@ public class AuroraDiagnostics : MonoBehaviour
 
     void LateUpdate()
     {
-        if (!active || auroraMaterial == null) return;
+        // Off, every baseline is dropped, so the first frame back only records them again.
+        if (!active || auroraMaterial == null) { primed = haveCam = false; lastGc = -1; return; }
         // Unscaled time keeps pauses and slow motion out of the hitch test. The threshold is the
         // larger of 100 ms and three times the average, so at a 25 ms average a frame must exceed
         // 100 ms.

@@ -1202,7 +1202,7 @@ public class AuroraRenderer : MonoBehaviour
         int h = Mathf.Max(depthTex.height, 1);
         if (probeRT == null || probeRT.width != w || probeRT.height != h)
         {
-            if (probeRT != null) probeRT.Release();
+            Drop(ref probeRT);
             probeRT = new RenderTexture(w, h, 0, RenderTextureFormat.RFloat);
             probeRT.Create();
         }
@@ -1303,6 +1303,7 @@ public class AuroraRenderer : MonoBehaviour
         if (probeRT != null)
         {
             probeRT.Release();
+            Object.Destroy(probeRT);
             probeRT = null;
         }
         if (probeTex != null)

@@ -435,7 +435,7 @@ namespace RVA
                 Log(sb.ToString());
                 // The summary is written on the last frame whose next step would pass the end
                 // time.
-                if (Time.unscaledTime + dt >= logUntil) Log(string.Format("logged {0} frames", logFrames));
+                if (Time.unscaledTime + Time.unscaledDeltaTime >= logUntil) Log(string.Format("logged {0} frames", logFrames));
             }
         }
 
