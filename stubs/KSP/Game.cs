@@ -28,8 +28,6 @@ public static class AddonLoader
     static readonly List<Assembly> plugins = new List<Assembly>();
     static readonly HashSet<Type> createdOnce = new HashSet<Type>();
 
-    public static KSPAddon.Startup LoadedScene { get; private set; }
-
     public static void Register(Assembly plugin) { if (!plugins.Contains(plugin)) plugins.Add(plugin); }
 
     /// <summary>Forgets which once-addons ran, as a fresh start of the game does.</summary>
@@ -38,7 +36,6 @@ public static class AddonLoader
     public static void LoadScene(KSPAddon.Startup scene)
     {
         Engine.UnloadScene();
-        LoadedScene = scene;
         foreach (Assembly asm in plugins)
             foreach (Type type in asm.GetTypes())
             {
