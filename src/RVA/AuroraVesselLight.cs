@@ -43,7 +43,7 @@ namespace RVA
         public float CurrentIntensity
         {
             // Slots beyond Count are held at zero, so this sum covers only the active lights.
-            get { float s = 0f; for (int i = 0; i < 4; i++) s += curI[i]; return s; }
+            get { float s = 0f; for (int i = 0; i < Quadrants; i++) s += curI[i]; return s; }
         }
 
         private int Count
@@ -75,7 +75,7 @@ namespace RVA
                 if (vessel != null && planet != null)
                 {
                     Vector3 up = (vessel.transform.position - planet.position).normalized;
-                    for (int i = 0; i < 4; i++)
+                    for (int i = 0; i < Quadrants; i++)
                     {
                         if (lights[i] == null || !lights[i].enabled) continue;
                         // Elevation of each light above the local horizon, in degrees.
@@ -102,13 +102,13 @@ namespace RVA
                 // EnsureLights rebuild from scratch.
                 UnityEngine.Object.Destroy(lightsRoot);
                 lightsRoot = null;
-                for (int i = 0; i < 4; i++) lights[i] = null;
+                for (int i = 0; i < Quadrants; i++) lights[i] = null;
             }
         }
 
         private void SetAllOff()
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Quadrants; i++)
             {
                 if (lights[i] != null && lights[i].enabled) lights[i].enabled = false;
                 curI[i] = 0f;
@@ -122,7 +122,7 @@ namespace RVA
             // allocates. They start disabled at zero intensity.
             if (lightsRoot != null) return;
             lightsRoot = new GameObject("RVA_VesselLights");
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Quadrants; i++)
             {
                 var go = new GameObject("RVA_VesselLight_" + i);
                 go.transform.SetParent(lightsRoot.transform, false);
@@ -149,7 +149,7 @@ namespace RVA
             stepLon = new float[n];
             stepCount = n;
             // 0.15 degrees in radians.
-            const float d0 = 0.0026179939f;          // first step ~0.15 deg
+            const float d0 = FirstStepDeg * Mathf.Deg2Rad;
             // Ratio r from the end condition sum(d0 * r^(j-1)) = 180 deg: a bisection.
             float lo = 1.0001f, hi = 2f;
             for (int i = 0; i < 40; i++)
@@ -226,7 +226,7 @@ namespace RVA
             Vector3 east = Vector3.Cross(north, vHat);
 
             // The accumulators are per frame and must start at zero before the pole/band sweep.
-            for (int l = 0; l < 4; l++) { dirSum[l] = Vector3.zero; wSum[l] = 0f; }
+            for (int l = 0; l < Quadrants; l++) { dirSum[l] = Vector3.zero; wSum[l] = 0f; }
 
             int nLights = Count;
             arcsLit = 0;
@@ -244,39 +244,38 @@ namespace RVA
                     {
                         for (int j = 0; j < stepCount; j++)
                         {
-                            // stepLon holds longitude offsets despite the local names. Node widths
+                            // stepLon holds longitude offsets. Node widths
                             // are half the gap between neighbours. The node before the first is
                             // mirrored to -offset and the node after the last is π, so the widths
                             // on one side telescope to exactly π, and both sides together to 2π.
-                            float cosLatm = stepLon[j];
-                            float cosPrev = j > 0 ? stepLon[j - 1] : -cosLatm;
-                            float cosNext = j + 1 < stepCount ? stepLon[j + 1] : Mathf.PI;
-                            float dS = 0.5f * (cosNext - cosPrev);
+                            float offset = stepLon[j];
+                            float prevOffset = j > 0 ? stepLon[j - 1] : -offset;
+                            float nextOffset = j + 1 < stepCount ? stepLon[j + 1] : Mathf.PI;
+                            float dS = 0.5f * (nextOffset - prevOffset);
                             // Nodes clamped onto π repeat and get zero width, so they are skipped.
                             if (dS <= 0f) continue;
 
                             // Emission-surface point: the sampled latitude, and the swept longitude on that circle
-                            float lon = lon0 + side * cosLatm;
-                            float meand = 0f, nx = 0.5f, regionShift = 0.5f;
+                            float lon = lon0 + side * offset;
+                            float shift = 0f, flare01 = 0.5f, width01 = 0.5f;
                             float gain = 1f;
-                            float lonDraw = lat;
-                            // With no meander, meand stays 0 and the ribbon sits at its base
+                            float ribbonLat = lat;
+                            // With no meander, shift stays 0 and the ribbon sits at its base
                             // latitude.
-                            if (meander != null && meander.Sample(band, pole, lon, out meand, out nx, out regionShift,
-                                    out lonDraw, out gain)) { }
-                            else
+                            if (meander == null || !meander.Sample(band, pole, lon, out shift, out flare01, out width01,
+                                    out ribbonLat, out gain))
                             {
-                                lonDraw = lat + meand;
+                                ribbonLat = lat + shift;
                             }
                             if (gain <= 0.001f) continue;
-                            // lonDraw is in units where ±1 is the pole. The clamp keeps the polar
+                            // ribbonLat is in units where ±1 is the pole. The clamp keeps the polar
                             // angle within ±90°, and pSign mirrors it into the southern
                             // hemisphere.
-                            lonDraw = Mathf.Clamp(lonDraw, -1f, 1f);
-                            float polarLat = pSign * lonDraw * Mathf.PI * 0.5f;
-                            float cosLonDraw = Mathf.Cos(polarLat);
+                            ribbonLat = Mathf.Clamp(ribbonLat, -1f, 1f);
+                            float polarLat = pSign * ribbonLat * Mathf.PI * 0.5f;
+                            float cosLat = Mathf.Cos(polarLat);
                             Vector3 Q = new Vector3(
-                                cosLonDraw * Mathf.Cos(lon), Mathf.Sin(polarLat), cosLonDraw * Mathf.Sin(lon)) * arcRad;
+                                cosLat * Mathf.Cos(lon), Mathf.Sin(polarLat), cosLat * Mathf.Sin(lon)) * arcRad;
 
                             Vector3 D = Q - V;
                             float d2 = D.sqrMagnitude;
@@ -286,8 +285,8 @@ namespace RVA
                             if (!Visible(V, D, dist, R)) continue;
 
                             // Emission (the shader's expression) times the ring element seen from V
-                            float nMerge = Mathf.Max(Mathf.Lerp(1f - widthVar, 1f + widthVar, regionShift), 0.15f);
-                            float e = bWeight * Mathf.Lerp(0.7f, 1.6f, nx) * nMerge * Mathf.Min(gain, 4f);
+                            float widthFactor = Mathf.Max(Mathf.Lerp(1f - widthVar, 1f + widthVar, width01), 0.15f);
+                            float e = bWeight * Mathf.Lerp(0.7f, 1.6f, flare01) * widthFactor * Mathf.Min(gain, 4f);
                             float fade = 1f;
                             if (useSun)
                             {
@@ -297,12 +296,12 @@ namespace RVA
                                 // daylightFade·weight.
                                 fade = 1f - daylightFade * sunDir.w * AuroraNoise.SmoothStep(-0.2f, 0.05f, cosS);
                             }
-                            // cosLonDraw shrinks the latitude circle toward the pole, so ribbons
+                            // cosLat shrinks the latitude circle toward the pole, so ribbons
                             // at high latitude contribute shorter elements.
-                            float aa = arcRad * cosLonDraw * dS;                    // ring element on a sphere of radius arcRad
+                            float ringElement = arcRad * cosLat * dS;               // ring element on a sphere of radius arcRad
                             // eps2 keeps the irradiance finite when the vessel sits inside a
                             // ribbon.
-                            float irr = e * fade * aa / (d2 + eps2);                // far-point 1/d2 with lateral softening
+                            float irr = e * fade * ringElement / (d2 + eps2);       // far-point 1/d2 with lateral softening
                             if (irr <= 0f) continue;
 
                             // This vector has length irr and points from the vessel toward Q.
@@ -341,31 +340,29 @@ namespace RVA
                 }
             }
 
-            int nL = Count;
             // Irradiance to Unity Light intensity
             float a = intensity * activity * Mathf.Sqrt(hL * hL + eps2) / Mathf.PI;
             float dt = Mathf.Max(Time.deltaTime, 0.0001f);
             // Exponential filter that is independent of frame rate. For example, dt 0.02 s and
             // smoothing 0.25 s give k ≈ 0.077.
             float k = smoothing > 0.001f ? 1f - Mathf.Exp(-dt / smoothing) : 1f;
-            float lightDist = LightDistance;
             Color col = LightColor();
 
             lightsOn = 0;
-            for (int l = 0; l < 4; l++)
+            for (int l = 0; l < Quadrants; l++)
             {
                 // Slots above Count are switched off and their intensity zeroed, so raising the
                 // count again fades in from zero. haveDir is kept.
-                if (l >= nL)
+                if (l >= nLights)
                 {
                     if (lights[l].enabled) lights[l].enabled = false;
                     curI[l] = 0f;
                     targetI[l] = 0f;
                     continue;
                 }
-                float tier = a * wSum[l];
-                targetI[l] = tier;
-                curI[l] = Mathf.Lerp(curI[l], tier, k);
+                float target = a * wSum[l];
+                targetI[l] = target;
+                curI[l] = Mathf.Lerp(curI[l], target, k);
 
                 // The direction is updated only while light arrives; otherwise the last direction
                 // holds while the intensity fades.
@@ -388,15 +385,15 @@ namespace RVA
                 Light lt = lights[l];
                 // A light needs both a visible intensity and a known direction before it is
                 // enabled.
-                bool on024 = curI[l] > 0.002f && haveDir[l];
-                if (lt.enabled != on024) lt.enabled = on024;
-                if (on024)
+                bool lit = curI[l] > 0.002f && haveDir[l];
+                if (lt.enabled != lit) lt.enabled = lit;
+                if (lit)
                 {
                     lightsOn++;
                     // The light sits 50 km from the vessel along the smoothed direction. Its range
                     // is 200 km, so the vessel stays well inside it.
-                    lt.transform.position = vessel.transform.position + curDir[l] * lightDist;
-                    lt.range = 4f * lightDist;
+                    lt.transform.position = vessel.transform.position + curDir[l] * LightDistance;
+                    lt.range = 4f * LightDistance;
                     lt.intensity = curI[l] * AttenCompensation;
                     lt.color = col;
                     lt.renderMode = pixelLight ? LightRenderMode.ForcePixel : LightRenderMode.ForceVertex;
@@ -425,7 +422,7 @@ namespace RVA
                     sb.Append(string.Format(" | lut up f{0} bake {1:F1}ms", meander.LastUploadFrame, meander.LastBakeMs));
                 }
                 sb.Append(string.Format(" | arcs {0}", arcsLit));
-                for (int l = 0; l < nL; l++)
+                for (int l = 0; l < nLights; l++)
                 {
                     float el = haveDir[l] ? Mathf.Asin(Mathf.Clamp(Vector3.Dot(curDir[l], vHat), -1f, 1f)) * Mathf.Rad2Deg : 0f;
                     float az = haveDir[l] ? Mathf.Atan2(Vector3.Dot(curDir[l], east), Vector3.Dot(curDir[l], north)) * Mathf.Rad2Deg : 0f;
@@ -439,13 +436,13 @@ namespace RVA
             }
         }
 
-        private readonly Light[] lights = new Light[4];
-        private readonly Vector3[] curDir = new Vector3[4];
-        private readonly float[] curI = new float[4];
-        private readonly bool[] haveDir = new bool[4];
-        private readonly Vector3[] dirSum = new Vector3[4];
-        private readonly float[] wSum = new float[4];
-        private readonly float[] targetI = new float[4];
+        private readonly Light[] lights = new Light[Quadrants];
+        private readonly Vector3[] curDir = new Vector3[Quadrants];
+        private readonly float[] curI = new float[Quadrants];
+        private readonly bool[] haveDir = new bool[Quadrants];
+        private readonly Vector3[] dirSum = new Vector3[Quadrants];
+        private readonly float[] wSum = new float[Quadrants];
+        private readonly float[] targetI = new float[Quadrants];
         private GameObject lightsRoot;
         private float[] stepLon;
         private int stepCount;
@@ -461,7 +458,7 @@ namespace RVA
         /// <summary>Layers the lights reach</summary>
         public const int VesselLayers = 1 << 0 | 1 << 16 | 1 << 17 | 1 << 19;
 
-        private UnityEngine.Color LightColor()
+        private Color LightColor()
         {
             var low = auroraMaterial.GetColor("_ColorLow") * Mathf.Max(auroraMaterial.GetFloat("_GainLow"), 0f);
             // Negative gain is clamped to 0, which falls back to green.
@@ -485,6 +482,6 @@ namespace RVA
             return m.sqrMagnitude > rs * rs;
         }
 
-        private static void Log(string m) { Debug.Log("[RVA:VesselLight] " + m); }
+        private static void Log(string m) { Debug.Log(LogPrefix + " " + m); }
     }
 }
