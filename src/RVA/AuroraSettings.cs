@@ -14,11 +14,6 @@ namespace RVA
         // altBaseFraction the bottom edge and altTopFraction the top edge, as fractions of
         // the body radius above its sea level.
         public float altBaseFraction = 0.0334f;
-        /// <summary>
-        /// The two files' names for the shared-group attribute, [Global] and [GlobalAttribute],
-        /// resolve to the same attribute, so eclipses is shared like the GlobalAttribute fields,
-        /// not per body.
-        /// </summary>
         public float altTopFraction = 0.08f;
         [DevOnly] public float stormHeightGain = 1.2478f;
         public float brightness = 14.9848f;
@@ -56,31 +51,31 @@ namespace RVA
         [Global] public bool eclipses = true;
         public float renderScale = 0.2452f;
 
-        [GlobalAttribute, DevOnly] public int compositeEvent;
-        [GlobalAttribute, DevOnly] public bool cloudOcclusion = true;
-        [GlobalAttribute, DevOnly] public int compositeEventAbove = 2;
+        [Global, DevOnly] public int compositeEvent;
+        [Global, DevOnly] public bool cloudOcclusion = true;
+        [Global, DevOnly] public int compositeEventAbove = 2;
         public float cloudGrazeBoost = 1.0f;
         public bool cloudTopAuto = true;
         [DevOnly] public float cloudTopKm = 12f;
-        [GlobalAttribute, DevOnly] public bool sceneDepthOcclusion = true;
+        [Global, DevOnly] public bool sceneDepthOcclusion = true;
         [DevOnly] public int meanderResolution = 256;
         [DevOnly] public bool meanderThreaded = true;
         public bool stormToEquator;
 
-        [GlobalAttribute, DevOnly] public bool autoAboveClouds;
-        [GlobalAttribute, DevOnly] public bool flipY;
-        [GlobalAttribute, DevOnly] public bool cloudBufferFlipY;
-        [GlobalAttribute, DevOnly] public int cloudBufferFormat = 2;
-        [GlobalAttribute, DevOnly] public int mapCompositeEvent;
-        [GlobalAttribute] public bool mapView = true;
-        [GlobalAttribute] public bool mainMenu = true;
-        [GlobalAttribute, DevOnly] public float mapRenderScale = 0.3f;
-        [GlobalAttribute, DevOnly] public float mapAutoScaleMax = 0.6f;
-        [GlobalAttribute] public bool distantAutoScale = true;
-        [GlobalAttribute, DevOnly] public float distantMinAngleDeg = 0.5f;
-        [GlobalAttribute] public string toggleKey = "F8";
-        [GlobalAttribute, DevOnly] public float debugMode;
-        [GlobalAttribute, DevOnly] public bool diagnostics;
+        [Global, DevOnly] public bool autoAboveClouds;
+        [Global, DevOnly] public bool flipY;
+        [Global, DevOnly] public bool cloudBufferFlipY;
+        [Global, DevOnly] public int cloudBufferFormat = 2;
+        [Global, DevOnly] public int mapCompositeEvent;
+        [Global] public bool mapView = true;
+        [Global] public bool mainMenu = true;
+        [Global, DevOnly] public float mapRenderScale = 0.3f;
+        [Global, DevOnly] public float mapAutoScaleMax = 0.6f;
+        [Global] public bool distantAutoScale = true;
+        [Global, DevOnly] public float distantMinAngleDeg = 0.5f;
+        [Global] public string toggleKey = "F8";
+        [Global, DevOnly] public float debugMode;
+        [Global, DevOnly] public bool diagnostics;
         public static bool DevBuild => false;
         private static HashSet<string> devOnly;
         private static FieldInfo[] fields;

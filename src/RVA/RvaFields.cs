@@ -6,12 +6,12 @@ namespace RVA
     //  GLOBAL: a setting shared by every body's settings.
     //  DEV ONLY: a setting meant for development builds.
     // ──────────────────────────────────────────────────────────────────────────
-    [AttributeUsage(System.AttributeTargets.Field)]
+    [AttributeUsage(AttributeTargets.Field)]
     public class GlobalAttribute : Attribute { }
 
     /// <summary>
     /// Both are empty marker attributes, and each may only be placed on a field.
     /// </summary>
-    [AttributeUsage(System.AttributeTargets.Field)]
+    [AttributeUsage(AttributeTargets.Field)]
     public class DevOnlyAttribute : Attribute { }
 }
