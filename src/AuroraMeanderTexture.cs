@@ -100,8 +100,7 @@ public class AuroraMeanderTexture : MonoBehaviour
         // 0.5 means zero shift once the stored offset is removed; weight 1 means a full ribbon.
         for (int i = 0; i < front.Length; i++) { front[i] = 0.5f; back[i] = 0.5f; }
         for (int i = 0; i < wFront.Length; i++) { wFront[i] = 1f; wBack[i] = 1f; }
-        var bp = CurrentParams();
-        BakeAll(front, wFront, resolution, bp);           // synchronous first fill: no frame with a blank table
+        BakeAll(front, wFront, resolution, CurrentParams()); // synchronous first fill: no frame with a blank table
         nextRow = 0;
         Upload();
         Bind();

@@ -142,8 +142,7 @@ public class AuroraStormScheduler : MonoBehaviour
     {
         get
         {
-            float t = TimeNow();
-            float remaining = Mathf.Max(0f, seq.phaseDuration - (t - seq.phaseStart));
+            float remaining = Mathf.Max(0f, seq.phaseDuration - (TimeNow() - seq.phaseStart));
             switch (seq.phase)
             {
                 case StormPhase.Quiet:

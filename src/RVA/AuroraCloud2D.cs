@@ -69,7 +69,7 @@ namespace RVA
                 { Why = "EVE's flat-layer fields have changed types"; return; }
 
                 available = true;
-                Debug.Log($"[RVA] EVE flat cloud layers: readable (CloudsPQS.layer2D: CloudMesh, cloudMaterial, isScaled)");
+                Debug.Log("[RVA] EVE flat cloud layers: readable (CloudsPQS.layer2D: CloudMesh, cloudMaterial, isScaled)");
             }
             catch (Exception e) { available = false; Why = "EVE's flat layers not readable: " + e.GetType().Name; }
         }

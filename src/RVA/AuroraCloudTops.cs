@@ -106,7 +106,7 @@ namespace RVA
             float topKm = EffectiveKm(s, body);
             Info info;
             if (s != null && s.cloudTopAuto && TryGet(body, out info) && info.topMetres > 0f && info.baseMetres >= 0f)
-                return System.Math.Min(info.baseMetres / 1000f, topKm * 0.9f);
+                return Math.Min(info.baseMetres / 1000f, topKm * 0.9f);
             return topKm * 0.1f;
         }
 
@@ -249,12 +249,12 @@ namespace RVA
                                         {
                                             // The top is the highest maxAltitude over all cloud
                                             // types, and the bottom is the lowest minAltitude.
-                                            top = float.IsNaN(top) ? parsed : System.Math.Max(top, parsed);
+                                            top = float.IsNaN(top) ? parsed : Math.Max(top, parsed);
                                             topFromTypes = true;
                                         }
                                         if (string.Equals(value.name, "minAltitude", StringComparison.OrdinalIgnoreCase) && TryParseFloat(value.value, out parsed))
                                         {
-                                            bottom = float.IsNaN(bottom) ? parsed : System.Math.Min(bottom, parsed);
+                                            bottom = float.IsNaN(bottom) ? parsed : Math.Min(bottom, parsed);
                                         }
                                         if (string.Equals(value.name, "density", StringComparison.OrdinalIgnoreCase) && TryParseFloat(value.value, out parsed))
                                         {
@@ -327,7 +327,7 @@ namespace RVA
                                 // The lowest occluding base wins. A negative minAltitude is stored
                                 // as 0.
                                 if (info.baseMetres < 0f || bottom < info.baseMetres)
-                                    info.baseMetres = System.Math.Max(bottom, 0f);
+                                    info.baseMetres = Math.Max(bottom, 0f);
                             }
                             // The fade pair comes from the layer with the highest fade end.
                             // Defaults apply when values are missing, so any layer can set it.

@@ -31,11 +31,11 @@ namespace RVA
 
             // These are angular radii in radians. The Min keeps Asin defined when the viewpoint is
             // inside a radius.
-            double rSun = System.Math.Asin(System.Math.Min(sun.Radius / dSun, 1.0));
-            double rOcc = System.Math.Asin(System.Math.Min(occulter.Radius / dOcc, 1.0));
+            double rSun = Math.Asin(Math.Min(sun.Radius / dSun, 1.0));
+            double rOcc = Math.Asin(Math.Min(occulter.Radius / dOcc, 1.0));
             double cos  = Vector3d.Dot(toSun, toOcc) / (dSun * dOcc);
             // Rounding can push cos slightly past ±1, which would make Acos return NaN.
-            double d    = System.Math.Acos(System.Math.Max(-1.0, System.Math.Min(1.0, cos)));
+            double d    = Math.Acos(Math.Max(-1.0, Math.Min(1.0, cos)));
 
             if (d >= rSun + rOcc) return 0f;                        // no contact
             if (rSun <= 0)        return 1f;                        // sun has no apparent size
@@ -44,7 +44,7 @@ namespace RVA
             double cover = (rSun + rOcc - d) / (2.0 * rSun);
             // The fraction is linear in the separation. rSun 0.01, rOcc 0.02 and d 0.025 give
             // (0.03 - 0.025) / 0.02 = 0.25. The clamp caps a deeper overlap at 1.
-            return (float)System.Math.Max(0.0, System.Math.Min(1.0, cover));
+            return (float)Math.Max(0.0, Math.Min(1.0, cover));
         }
     }
 }

@@ -205,11 +205,11 @@ namespace RVA
             spanDeg = 2f * apparentRadius;
 
             // Scale by on-screen size (ScaledAuroraInstance.BudgetScale), based on the configured render scale
-            float built = Mathf.Clamp(settings.renderScale, 0.1f, 1f);
+            float configuredScale = Mathf.Clamp(settings.renderScale, 0.1f, 1f);
             // The adaptive range tops out at 1 here, not at the map view's configurable maximum.
             float target = AuroraConfigs.Global.distantAutoScale
-                ? ScaledAuroraInstance.BudgetScale(built, 1f, renderer.renderScale, cam, spanDeg)
-                : built;
+                ? ScaledAuroraInstance.BudgetScale(configuredScale, 1f, renderer.renderScale, cam, spanDeg)
+                : configuredScale;
             if (Mathf.Abs(target - renderer.renderScale) > 0.001f) renderer.renderScale = target;
         }
 
