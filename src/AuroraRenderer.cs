@@ -38,11 +38,11 @@ public class AuroraRenderer : MonoBehaviour
     {
         switch (code)
         {
-            case 1: return CameraEvent.AfterImageEffects;
-            case 2: return CameraEvent.BeforeImageEffects;
-            case 3: return CameraEvent.BeforeForwardAlpha;
-            case 4: return CameraEvent.AfterEverything;
-            case 5: return CameraEvent.AfterForwardOpaque;
+            case EvAfterImageEffects: return CameraEvent.AfterImageEffects;
+            case EvBeforeImageEffects: return CameraEvent.BeforeImageEffects;
+            case EvBeforeForwardAlpha: return CameraEvent.BeforeForwardAlpha;
+            case EvAfterEverything: return CameraEvent.AfterEverything;
+            case EvAfterForwardOpaque: return CameraEvent.AfterForwardOpaque;
             default: return CameraEvent.AfterForwardAlpha;
         }
     }
@@ -52,12 +52,12 @@ public class AuroraRenderer : MonoBehaviour
     {
         switch (code)
         {
-            case 5: return 0;
-            case 3: return 1;
-            case 0: return 2;
-            case 2: return 3;
-            case 1: return 4;
-            case 4: return 5;
+            case EvAfterForwardOpaque: return 0;
+            case EvBeforeForwardAlpha: return 1;
+            case EvAfterForwardAlpha: return 2;
+            case EvBeforeImageEffects: return 3;
+            case EvAfterImageEffects: return 4;
+            case EvAfterEverything: return 5;
             default: return 2;
         }
     }
@@ -327,17 +327,16 @@ public class AuroraRenderer : MonoBehaviour
         // With neither field readable this cannot tell, so it leaves the fade-out altitude check
         // to decide.
         if (eveRenderingField == null && eveVolumesField == null) return true; // nothing to read
-        // The given camera's renderer decides when it has one, otherwise any camera's
         bool any = false, flag = false;
         try
         {
             // The target camera's own renderer decides when it has one. Otherwise any camera
             // reporting true is enough.
-            Component first = cam != null ? cam.GetComponent(eveRendererType) : null;
-            if (first != null)
+            Component ownRenderer = cam != null ? cam.GetComponent(eveRendererType) : null;
+            if (ownRenderer != null)
             {
                 any = true;
-                flag = Flag(first);
+                flag = Flag(ownRenderer);
             }
             else
             {
