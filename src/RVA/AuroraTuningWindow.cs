@@ -132,7 +132,6 @@ namespace RVA {
 					try {
 						string p = r.DepthProbe(new Vector2(Input.mousePosition.x, Input.mousePosition.y));
 						Debug.Log("[RVA:depth] " + editBody + ": " + p);
-						// The log keeps the whole readout; the window shows one line.
 						int nl = p.IndexOf('\n');
 						// The log keeps the full text. The window shows the second line, indented;
 						// with no newline, or one at index 0, it shows p whole. For example,
@@ -206,14 +205,14 @@ namespace RVA {
 			GUILayout.BeginHorizontal();
 			GUILayout.Label("Body:", GUILayout.Width(60));
 			foreach (string body in AuroraConfigs.Bodies) {
-				bool here = owner.BodyName != null && string.Equals(body, owner.BodyName, StringComparison.OrdinalIgnoreCase);
 				// "(here)" marks the body the local renderer draws
+				bool here = owner.BodyName != null && string.Equals(body, owner.BodyName, StringComparison.OrdinalIgnoreCase);
 				bool selected = string.Equals(body, editBody, StringComparison.OrdinalIgnoreCase);
 				// Switching tabs ends the row and leaves this frame early, so nothing below is
 				// drawn against the previous body's settings and nothing is applied. EndHorizontal
 				// keeps the layout groups balanced, and the next frame redraws for the new body.
 				if (GUILayout.Toggle(selected, here ? body + " (here)" : body, HighLogic.Skin.button)
-						== true && !selected) {
+						&& !selected) {
 					editBody = body;
 					Defaults = AuroraConfigs.Preset(body);
 					GUILayout.EndHorizontal();
@@ -627,33 +626,33 @@ namespace RVA {
 			GUI.DragWindow();
 		}
 
-		private static GUIStyle wrap, name, help;
+		private static GUIStyle wrapStyle, nameStyle, helpStyle;
 		private static GUIStyle measureStyle;
 		private static readonly GUIContent measure = new GUIContent();
 
 		// Word-wrapped label in the game's skin
 		private static GUIStyle Wrap {
-			get { if (wrap == null) { wrap = new GUIStyle(HighLogic.Skin.label); wrap.wordWrap = true; } return wrap; }
+			get { if (wrapStyle == null) { wrapStyle = new GUIStyle(HighLogic.Skin.label); wrapStyle.wordWrap = true; } return wrapStyle; }
 		}
 		// Slider names may wrap too
 		private static GUIStyle Name {
-			get { if (name == null) { name = new GUIStyle(HighLogic.Skin.label); name.wordWrap = true; } return name; }
+			get { if (nameStyle == null) { nameStyle = new GUIStyle(HighLogic.Skin.label); nameStyle.wordWrap = true; } return nameStyle; }
 		}
 		// The help text: smaller (skin size minus one, floor 9) and faint
 		private static GUIStyle Help {
 			get {
-				if (help == null) {
-					help = new GUIStyle(HighLogic.Skin.label);
-					help.wordWrap = true;
+				if (helpStyle == null) {
+					helpStyle = new GUIStyle(HighLogic.Skin.label);
+					helpStyle.wordWrap = true;
 					// A font size of 0 means the font's own size, so only an explicit size is
 					// reduced. 12 becomes 11, and anything below 10 becomes 9, so 8 grows to 9.
-					if (help.fontSize > 0) help.fontSize = Mathf.Max(help.fontSize - 1, 9);
-					Color c = help.normal.textColor;
-					help.normal.textColor = new Color(c.r, c.g, c.b, 0.75f);
+					if (helpStyle.fontSize > 0) helpStyle.fontSize = Mathf.Max(helpStyle.fontSize - 1, 9);
+					Color c = helpStyle.normal.textColor;
+					helpStyle.normal.textColor = new Color(c.r, c.g, c.b, 0.75f);
 					// No top margin, so the help line sits close to its row
-					help.margin = new RectOffset(help.margin.left, help.margin.right, 0, help.margin.bottom);
+					helpStyle.margin = new RectOffset(helpStyle.margin.left, helpStyle.margin.right, 0, helpStyle.margin.bottom);
 				}
-				return help;
+				return helpStyle;
 			}
 		}
 		// Unwrapped, unbounded width for CalcSize: the skin's label style wraps at its own width
@@ -697,13 +696,13 @@ namespace RVA {
 			if (Fits(label, width)) return;
 			// " (" counts only when the label ends with ")". IndexOf then takes the first " (", so
 			// a label with two parenthesised parts splits at the earlier one.
-			int cut = label.IndexOf(": ", StringComparison.Ordinal), en = label.IndexOf(" - ", StringComparison.Ordinal),
-				par = label.EndsWith(")", StringComparison.Ordinal) ? label.IndexOf(" (", StringComparison.Ordinal) : -1;
+			int colon = label.IndexOf(": ", StringComparison.Ordinal), dash = label.IndexOf(" - ", StringComparison.Ordinal),
+				paren = label.EndsWith(")", StringComparison.Ordinal) ? label.IndexOf(" (", StringComparison.Ordinal) : -1;
 			int best = -1, take = 0;
 			bool parenthesized = false;
-			if (cut > 0) { best = cut; take = 2; }
-			if (en > 0 && (best < 0 || en < best)) { best = en; take = 3; parenthesized = false; }
-			if (par > 0 && (best < 0 || par < best)) { best = par; take = 2; parenthesized = true; }
+			if (colon > 0) { best = colon; take = 2; }
+			if (dash > 0 && (best < 0 || dash < best)) { best = dash; take = 3; parenthesized = false; }
+			if (paren > 0 && (best < 0 || paren < best)) { best = paren; take = 2; parenthesized = true; }
 			if (best <= 0) return;
 			nm = label.Substring(0, best);
 			hp = label.Substring(best + take);
@@ -781,7 +780,7 @@ namespace RVA {
 		private static bool Toggle(string label, ref bool v, string field) {
 			if (Hidden(field)) return false;
 			// Names that still don't fit are shortened; the full text moves to the help line.
-			const float ToggleLabelW = ToggleW - 40f;
+			const float ToggleLabelW = ToggleW - ToggleBox;
 			string nm, hp;
 			SplitLabel(label, ToggleLabelW, out nm, out hp);
 			if (!Fits(nm, ToggleLabelW)) {
@@ -860,7 +859,7 @@ namespace RVA {
 			bool on = field == value;
 			// A selected button can't be unselected by clicking it again; only picking another
 			// value counts as a change.
-			if (GUILayout.Toggle(on, label, HighLogic.Skin.button) == true && !on) {
+			if (GUILayout.Toggle(on, label, HighLogic.Skin.button) && !on) {
 				field = value;
 				return true;
 			}
@@ -870,7 +869,7 @@ namespace RVA {
 		// Float-valued mode choice; near-equal values count as equal.
 		private static bool ChoiceF(ref float field, float value, string label) {
 			bool on = Mathf.Abs(field - value) < 0.01f;
-			if (GUILayout.Toggle(on, label, HighLogic.Skin.button) == true && !on) {
+			if (GUILayout.Toggle(on, label, HighLogic.Skin.button) && !on) {
 				field = value;
 				return true;
 			}
