@@ -44,7 +44,7 @@ namespace RVA
         /// Builds the aurora renderer under the body's scaled model. The renderer mirrors the source material
         /// and renders through the scaled space camera; it stays idle until the map view enables it.
         /// </summary>
-        public void Build(CelestialBody body, Material source, Material own, AuroraSettings s)
+        public void Build(CelestialBody body, Material source, Material callerMaterial, AuroraSettings s)
         {
             // Without a scaled model there is nothing to parent the map aurora to, so the renderer
             // stays null and every later call returns early.
@@ -74,8 +74,8 @@ namespace RVA
 
             // A material passed in belongs to the caller; only one created here is destroyed in
             // Shutdown.
-            ownsMaterial = own == null;
-            scaledMaterial = own ?? new Material(RVABootstrap.AuroraShader);
+            ownsMaterial = callerMaterial == null;
+            scaledMaterial = callerMaterial ?? new Material(RVABootstrap.AuroraShader);
 
             scaledRenderer = go.AddComponent<AuroraRenderer>();
             scaledRenderer.auroraMaterial = scaledMaterial;

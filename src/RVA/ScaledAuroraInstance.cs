@@ -22,7 +22,7 @@ namespace RVA
         private AuroraMeanderTexture meander;
         private AuroraStormScheduler storm;
 
-        // the distant road that shares this material, scheduler and meander texture
+        // the distant renderer that shares this material, scheduler and meander texture
         private ScaledAuroraDriver scaled;
 
         // the flight-camera renderer, enabled outside the map view and disabled the rest of the time
@@ -59,7 +59,7 @@ namespace RVA
         /// <summary>
         /// Time of the last transform-gap check.
         /// </summary>
-        private float transformGapLogged = -10f;
+        private float lastTransformGapCheck = -10f;
         private string modelWhy = "";
         /// <summary>
         /// Static and keyed by body name, so every instance shares one scan and one measurement per
@@ -152,7 +152,7 @@ namespace RVA
             int seed = (HighLogic.CurrentGame != null ? HighLogic.CurrentGame.Seed : 0) ^ b.bodyName.GetHashCode();
             storm.Seed(seed);
 
-            // the distant road, drawing with the same material
+            // the distant renderer, drawing with the same material
             scaled = gameObject.AddComponent<ScaledAuroraDriver>();
             scaled.Build(b, null, material, s);
 
@@ -238,24 +238,24 @@ namespace RVA
         }
 
         // the occluder's bounding sphere: the datum plus the scanned highest terrain (with a margin,
-        // capped at a tenth of the radius), faded out where the horizon lies beyond the depth reach,
+        // capped at a tenth of the radius), faded out where the horizon lies within the depth reach,
         // and clamped so the sphere never reaches the camera
         private static float OccluderRadius(CelestialBody b, double camDistance, double depthReach, out double terrainUsed)
         {
             // Example: a highest scanned peak of 6,000 m gives 6,000 × 1.15 + 100 = 7,000 m. On a
             // 600 km body this is capped at 60 km.
             double terrain = Math.Min(TerrainMax(b) * 1.15 + 100.0, b.Radius * 0.1);
-            double near = 1.0;
+            double marginWeight = 1.0;
             if (camDistance > b.Radius && depthReach > 0.0)
             {
-                double tNear = Math.Sqrt(camDistance * camDistance - b.Radius * b.Radius);
+                double horizonDist = Math.Sqrt(camDistance * camDistance - b.Radius * b.Radius);
                 // The terrain margin ramps with the distance to the horizon's tangent point: none
                 // while the horizon is within 70 % of depthReach, full once it is past depthReach.
                 // With a reach of 1,000 km, a horizon 850 km out keeps half the margin. A
                 // depthReach of 0, or a camera at or below the datum, keeps the full margin.
-                near = Math.Max(0.0, Math.Min(1.0, (tNear - 0.7 * depthReach) / (0.3 * depthReach)));
+                marginWeight = Math.Max(0.0, Math.Min(1.0, (horizonDist - 0.7 * depthReach) / (0.3 * depthReach)));
             }
-            terrainUsed = terrain * near;
+            terrainUsed = terrain * marginWeight;
             double r = b.Radius + terrainUsed;
             if (camDistance > 0.0)
             {
@@ -397,7 +397,7 @@ namespace RVA
             }
             catch (Exception e)
             {
-                UnityEngine.Debug.LogWarning(string.Format("[RVA] {0}: terrain scan stopped ({1}: {2}); the occluder sphere keeps {3:F0} m of terrain",
+                Debug.LogWarning(string.Format("[RVA] {0}: terrain scan stopped ({1}: {2}); the occluder sphere keeps {3:F0} m of terrain",
                     b.bodyName, e.GetType().Name, e.Message, scan.maxHeight));
                 // After an exception the scan is marked done with the maximum found so far, and it
                 // is never retried.
@@ -406,7 +406,7 @@ namespace RVA
             if (scan.next >= total)
             {
                 scan.done = true;
-                UnityEngine.Debug.Log(string.Format("[RVA] {0}: highest terrain {1:F0} m above the datum (occluder sphere)",
+                Debug.Log(string.Format("[RVA] {0}: highest terrain {1:F0} m above the datum (occluder sphere)",
                     b.bodyName, scan.maxHeight));
             }
             return scan.maxHeight;
@@ -508,15 +508,15 @@ namespace RVA
                 // zero, so the sphere is the bare datum and the model carries the terrain. Without
                 // a model the reach is the far clip plane, and 0 when there is no camera, which
                 // keeps the full margin.
-                double farPlane = occMesh != null ? 1e12 : (cam != null ? cam.farClipPlane : 0.0);
+                double depthReach = occMesh != null ? 1e12 : (cam != null ? cam.farClipPlane : 0.0);
                 localRenderer.occluder = hasOccluder ? occluder.transform : null;
                 localRenderer.occluderBody = hasOccluder ? occluder : null;
                 localRenderer.planetBody = body;
                 // Checked at most once a second of unscaled time. The -10 start makes the first
                 // check immediate.
-                if (hasOccluder && occMesh != null && Time.unscaledTime - transformGapLogged > 1f)
+                if (hasOccluder && occMesh != null && Time.unscaledTime - lastTransformGapCheck > 1f)
                 {
-                    transformGapLogged = Time.unscaledTime;
+                    lastTransformGapCheck = Time.unscaledTime;
                     float gap = Vector3.Distance(occluder.transform.position, occluder.position);
                     if (gap > 2f)
                     {
@@ -526,7 +526,7 @@ namespace RVA
 
                 // occluderTerrain is written only while there is an occluder; otherwise it keeps
                 // its last value.
-                localRenderer.occluderRadius = hasOccluder ? OccluderRadius(occluder, camDist, farPlane, out occluderTerrain) : 0f;
+                localRenderer.occluderRadius = hasOccluder ? OccluderRadius(occluder, camDist, depthReach, out occluderTerrain) : 0f;
                 occluderCamDist = camDist;
                 if (hasOccluder && cam != null)
                 {
@@ -543,23 +543,23 @@ namespace RVA
                     }
                 }
             }
-            var distantDriver = scaled != null ? scaled.Renderer : null;
-            if (distantDriver != null)
+            var distantRenderer = scaled != null ? scaled.Renderer : null;
+            if (distantRenderer != null)
             {
-                var mapHandOff = MapFocusBody();
+                var mapOccluder = MapFocusBody();
                 // In the map the focused body occludes. Without a focus, or with this body in
                 // focus, the configured occluder is used.
-                if (mapHandOff == null || mapHandOff == body) mapHandOff = occluder;
-                bool hasOccluder = mapHandOff != null && mapHandOff != body && mapHandOff.scaledBody != null;
+                if (mapOccluder == null || mapOccluder == body) mapOccluder = occluder;
+                bool hasOccluder = mapOccluder != null && mapOccluder != body && mapOccluder.scaledBody != null;
                 // The scaled-space distance is brought to metres because OccluderRadius works in
                 // metres, and its result is divided back to scaled units. Without the scaled
                 // camera the distance is -1, so no camera clamp applies.
                 double camDist = hasOccluder && scaledCam != null
-                    ? Vector3.Distance(scaledCam.transform.position, mapHandOff.scaledBody.transform.position) * ScaledSpace.ScaleFactor
+                    ? Vector3.Distance(scaledCam.transform.position, mapOccluder.scaledBody.transform.position) * ScaledSpace.ScaleFactor
                     : -1.0;
-                distantDriver.occluder = hasOccluder ? mapHandOff.scaledBody.transform : null;
+                distantRenderer.occluder = hasOccluder ? mapOccluder.scaledBody.transform : null;
                 double terrainUsed;
-                distantDriver.occluderRadius = hasOccluder ? OccluderRadius(mapHandOff, camDist, 0.0, out terrainUsed) / ScaledSpace.ScaleFactor : 0f;
+                distantRenderer.occluderRadius = hasOccluder ? OccluderRadius(mapOccluder, camDist, 0.0, out terrainUsed) / ScaledSpace.ScaleFactor : 0f;
             }
 
             bool inMap = MapView.MapIsEnabled;
@@ -626,10 +626,10 @@ namespace RVA
             }
             Visible = shown;
 
-            // exactly one road draws at a time: the flight-camera renderer outside the map view,
+            // at most one renderer draws at a time: the flight-camera renderer outside the map view,
             // the scaled space everywhere else
             bool useLocal = shown && !inMap && localRenderer != null;
-            // Both switches are written every frame, so exactly one of the two renderers draws.
+            // Both switches are written every frame, so at most one of the two renderers draws.
             if (localRenderer != null) localRenderer.renderingEnabled = useLocal;
             if (scaled != null) scaled.SetActive(shown && !useLocal);
         }
@@ -647,9 +647,9 @@ namespace RVA
             float hFov = 2f * Mathf.Atan(Mathf.Tan(vFov * 0.5f * Mathf.Deg2Rad) * Mathf.Max(cam.aspect, 0.1f)) * Mathf.Rad2Deg;
             // Example: vFov 60°, aspect 16:9 gives hFov ≈ 91.5°. A 60° span covers 0.656 × 1 of
             // the view, so 0.35 / √0.656 ≈ 0.43, which rounds to 0.45.
-            float squaredArea = Mathf.Min(1f, spanDeg / hFov) * Mathf.Min(1f, spanDeg / vFov);
+            float viewShare = Mathf.Min(1f, spanDeg / hFov) * Mathf.Min(1f, spanDeg / vFov);
             // The 0.0001 floor on the share limits the factor to 100 before the clamp.
-            float scale = Mathf.Clamp(configured / Mathf.Sqrt(Mathf.Max(squaredArea, 0.0001f)), configured, cap);
+            float scale = Mathf.Clamp(configured / Mathf.Sqrt(Mathf.Max(viewShare, 0.0001f)), configured, cap);
             if (scale <= configured + 0.001f) return configured;
             // Hysteresis: a current auto scale within 0.04 of the new reading is kept, so the
             // scale does not flap between 0.05 steps.
