@@ -370,7 +370,7 @@ namespace RVA
         {
             EnsureLoaded();
             foreach (Entry entry in entries.Values)
-                if ((object)entry.current != (object)from)
+                if (entry.current != from)
                     entry.current.CopyGlobalsFrom(from);
         }
 

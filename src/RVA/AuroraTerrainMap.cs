@@ -393,13 +393,13 @@ namespace RVA
             // Mesh x maps to the surface direction at latitude 0, longitude 0; y maps to latitude
             // 90; z maps to latitude 0, longitude 90. The w components are 0, so the matrix only
             // rotates.
-            Vector3 east = ((Vector3)b.GetSurfaceNVector(0.0, 0.0)).normalized;
-            Vector3 north = ((Vector3)b.GetSurfaceNVector(90.0, 0.0)).normalized;
-            Vector3 up = ((Vector3)b.GetSurfaceNVector(0.0, 90.0)).normalized;
+            Vector3 xAxis = ((Vector3)b.GetSurfaceNVector(0.0, 0.0)).normalized;
+            Vector3 yAxis = ((Vector3)b.GetSurfaceNVector(90.0, 0.0)).normalized;
+            Vector3 zAxis = ((Vector3)b.GetSurfaceNVector(0.0, 90.0)).normalized;
             var m = Matrix4x4.identity;
-            m.SetColumn(0, new Vector4(east.x, east.y, east.z, 0f));
-            m.SetColumn(1, new Vector4(north.x, north.y, north.z, 0f));
-            m.SetColumn(2, new Vector4(up.x, up.y, up.z, 0f));
+            m.SetColumn(0, new Vector4(xAxis.x, xAxis.y, xAxis.z, 0f));
+            m.SetColumn(1, new Vector4(yAxis.x, yAxis.y, yAxis.z, 0f));
+            m.SetColumn(2, new Vector4(zAxis.x, zAxis.y, zAxis.z, 0f));
             return m;
         }
 

@@ -573,20 +573,20 @@ namespace RVA
                     renderer.compositeEvent = wanted;
                 renderer.cameraAltitudeM = altitude;
                 renderer.cloudBody = body.bodyName;
-                AuroraCloudTops.Info ccut;
+                AuroraCloudTops.Info tops;
                 renderer.volumetricsCeilingM =
-                    AuroraCloudTops.TryGet(body.bodyName, out ccut) ? ccut.VolumetricsCeilingM : -1f;
+                    AuroraCloudTops.TryGet(body.bodyName, out tops) ? tops.VolumetricsCeilingM : -1f;
 
                 // The body's own model becomes the limb's ground test when its terrain is off, or
                 // when the camera is past 2.5x the terrain's reach and at least 5 km up.
-                bool allPlanetsVisible = body.pqsController == null || !body.pqsController.isActive;
+                bool terrainOff = body.pqsController == null || !body.pqsController.isActive;
                 double vesselAlt = FlightGlobals.ActiveVessel != null ? FlightGlobals.ActiveVessel.altitude : 0.0;
                 // With TerrainMax of 7000 m the camera needs more than 17,500 m. With 1000 m the
                 // 5000 m floor decides.
                 bool cameraFarClear = altitude > 2.5f * ScaledAuroraInstance.TerrainMax(body) && altitude > 5000f;
                 // The body's model is handed over only when the body has a terrain controller at
                 // all.
-                bool handPlanet = body.pqsController != null && (allPlanetsVisible || cameraFarClear);
+                bool handPlanet = body.pqsController != null && (terrainOff || cameraFarClear);
                 string gateNote = ScaledAuroraInstance.HandPlanetModel(
                     renderer, body, handPlanet);
                 // Logged only when the state or its note changes.
@@ -597,7 +597,7 @@ namespace RVA
                     planetModelNote = gateNote;
                     Log(renderer.planetModelOn
                         ? $"{body.bodyName}: its own model is the limb's ground test now " +
-                          $"({(allPlanetsVisible ? "terrain off" : "camera clear of the terrain")}; " +
+                          $"({(terrainOff ? "terrain off" : "camera clear of the terrain")}; " +
                           $"{gateNote}; camera {altitude:F0} m up, vessel {vesselAlt:F0} m)"
                         : $"{body.bodyName}: the depth buffer is the limb's ground test again " +
                           $"(camera {altitude:F0} m up, vessel {vesselAlt:F0} m)");
